@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Threading;
 
 using static Server.GlobalVariables;
-using static Server.MainWindow;
 
 namespace Server
 {

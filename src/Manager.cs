@@ -5,14 +5,12 @@ using System.Linq;
 using System.IO.Ports;
 using System.Threading;
 using System.Management;
-using Logger;
 using System.Windows;
 using Server.Events;
 using Server.API;
 using System.Security.Permissions;
 using System.Threading.Tasks;
 using System.IO.Compression;
-using Server.Messages;
 using Google.Protobuf;
 using Pair = System.Collections.Generic.KeyValuePair<string, long>;
 using static Server.GlobalVariables;
@@ -22,13 +20,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Data.SqlClient;
 using Server.Properties;
-using Software_Version_Programmer;
-using SharpAESCrypt;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using Jira.Models;
-using STM_Software_Programmer;
-using Server.Source.Internal;
 
 namespace Server
 {

@@ -1,0 +1,9 @@
+namespace Server
+{
+    public enum BITType
+    {
+        Normal,
+        Production,
+        Diagnostic
+    }
+}
