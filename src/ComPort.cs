@@ -16,7 +16,7 @@ namespace Server
         public const int MULTIMETER_BAUD_RATE = 2400;
 
         SerialPort serial_port = new SerialPort() { BaudRate = ROBOT_BAUD_RATE, ReadTimeout = 100 };
-        int reader_generation = 0;
+        Thread reader_thread;
 
         public ComPort(AutoResetEvent incoming_byte_auto_reset_event) : base(incoming_byte_auto_reset_event)
         {
@@ -27,20 +27,18 @@ namespace Server
             if (serial_port.IsOpen)
                 return;
             serial_port.Open();
-            int generation = Interlocked.Increment(ref reader_generation);
-            new Thread(() => Read_port(generation)) { IsBackground = true, Name = "ComPort reader " + serial_port.PortName }.Start();
+            reader_thread = new Thread(Read_port) { IsBackground = true, Name = "ComPort reader " + serial_port.PortName };
+            reader_thread.Start();
         }
 
-        void Read_port(int generation)
+        void Read_port()
         {
             byte[] data = new byte[256];
-            while (generation == reader_generation && serial_port.IsOpen)
+            while (serial_port.IsOpen)
             {
                 try
                 {
-                    int count = serial_port.Read(data, 0, data.Length);
-                    if (generation == reader_generation)
-                        Store_incoming_bytes(data, count);
+                    Store_incoming_bytes(data, serial_port.Read(data, 0, data.Length));
                 }
                 catch (TimeoutException)
                 {
@@ -93,17 +91,20 @@ namespace Server
             return serial_port.IsOpen;
         }
 
+        /// <summary> Also waits for the reader thread to end, so it cannot read from a port opened after this one </summary>
         public override void Close()
         {
-            Interlocked.Increment(ref reader_generation);
             try
             {
                 if (serial_port.IsOpen)
                     serial_port.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Manager.Catch_exception(e, "ComPort.Close " + serial_port.PortName);
             }
+            if (reader_thread != null && reader_thread != Thread.CurrentThread)
+                reader_thread.Join(1000);
         }
 
         public override void Write(byte[] data)

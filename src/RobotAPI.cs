@@ -388,6 +388,7 @@ namespace Server
         {
             found_robot_type = RobotType.None;
             periodic_message_event.Reset();
+            Communication_device.Close();
             Communication_device.Update_port_parameters(port_name, DeviceType.Robot, Robot_type);
             if (Communication_device.Try_open())
                 periodic_message_event.WaitOne(Communication_device.Robot_get_configuration_wait_time);

@@ -53,7 +53,10 @@ class Device:
     def send(self, data):
         with self.lock:
             for write in list(self.links):
-                write(data)
+                try:
+                    write(data)
+                except OSError:
+                    pass    # a link that went away
 
     def read_pty(self):
         self.read_stream(lambda: select.select([self.master], [], [])[0] and os.read(self.master, 1024))
