@@ -11,7 +11,7 @@ namespace Server
     /// <summary> Runs the BITs of a test on the robot and hands their results on </summary>
     public static class Testing
     {
-        public const int BIT_RESULT_TIMEOUT = 10000;
+        public static int Bit_result_timeout = 10000;
 
         public static bool Bit_test_pass = false;
         public static bool Test_canceled = false;
@@ -28,7 +28,7 @@ namespace Server
                 Manager.Bit_send(robot, bit.Test_type, bit.Bit_id);
                 Stopwatch waiting_time = Stopwatch.StartNew();
                 while (Manager.Wait_for_bit_result && !Test_canceled && !cancellation_token.IsCancellationRequested
-                    && waiting_time.ElapsedMilliseconds < BIT_RESULT_TIMEOUT)
+                    && waiting_time.ElapsedMilliseconds < Bit_result_timeout)
                     await Task.Delay(20);
                 if (Test_canceled || cancellation_token.IsCancellationRequested)
                 {
