@@ -302,6 +302,7 @@ class Multimeter(Device):
 
 def main():
     parser = argparse.ArgumentParser()
+    parser.add_argument("--stay", action="store_true", help="keep serving when standard input ends")
     parser.add_argument("device", choices=["robot", "station", "ate", "multimeter"])
     parser.add_argument("--link")
     parser.add_argument("--family", default="RX_robot", choices=FAMILIES[1:])
@@ -320,6 +321,9 @@ def main():
                 break
             if words:
                 device.command(words)
+        else:
+            if args.stay:
+                threading.Event().wait()
     finally:
         device.close()
 
