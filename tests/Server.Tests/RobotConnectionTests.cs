@@ -12,7 +12,7 @@ namespace Server.Tests
     public class RobotConnectionTests
     {
         /// <summary> Starts the client and searches until the robot of the stand-in is connected </summary>
-        public static void Connect(StandIn robot, RobotType family, string port = "Auto")
+        static void Connect(StandIn robot, RobotType family, string port = "Auto")
         {
             Manager.Release_device(DeviceType.Robot, ConnectionType.Serial_port);
             Manager.Add_new_device(DeviceType.Robot, ConnectionType.Serial_port, family);
