@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Threading;
+using Server.Events;
 
 using static Server.GlobalVariables;
 
@@ -50,7 +52,7 @@ namespace Server
 
         public void Get_available_port_names()
         {
-            Manager.Publish(new Events.PortNamesEvent(new System.Collections.Generic.List<string>(Get_ports_name())));
+            Manager.Publish(new PortNamesEvent(new List<string>(Get_ports_name())));
         }
 
         public virtual void Update_port_parameters(string port_name, DeviceType device_type, RobotType robot_type)
