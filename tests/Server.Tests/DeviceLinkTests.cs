@@ -67,9 +67,6 @@ namespace Server.Tests
         {
             using (StandIn jig = new StandIn("ate"))
             {
-                List<PortNamesEvent> port_events = new List<PortNamesEvent>();
-                System.Action<object> listener = e => { if (e is PortNamesEvent p) port_events.Add(p); };
-                Manager.Server_event += listener;
                 Manager.Add_new_device(DeviceType.Ate, ConnectionType.Serial_port, RobotType.None, jig.Port);
                 Assert.True(Manager.Miscellaneous_send(ate, 7, new List<byte>() { 1 }, true));
 
@@ -85,9 +82,7 @@ namespace Server.Tests
                 Assert.True(Manager.Device_open_port(new List<TestDeviceType>() { ate }));
                 Assert.True(Manager.Miscellaneous_send(ate, 7, null, true));
 
-                Manager.Get_all_ports(DeviceType.Ate);
-                Manager.Server_event -= listener;
-                Assert.Single(port_events);
+                Assert.Single(StandIn.Published<PortNamesEvent>(() => Manager.Get_all_ports(DeviceType.Ate)));
                 Manager.Release_device(DeviceType.Ate, ConnectionType.Serial_port);
             }
         }

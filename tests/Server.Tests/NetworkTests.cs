@@ -11,11 +11,8 @@ namespace Server.Tests
         [Fact]
         public void Network_check_with_every_server_up_loads_the_tables()
         {
-            ServerPropertiesEvent properties = null;
-            System.Action<object> listener = e => { if (e is ServerPropertiesEvent p) properties = p; };
-            Manager.Server_event += listener;
-            bool connected = Manager.Check_network_connection();
-            Manager.Server_event -= listener;
+            bool connected = false;
+            ServerPropertiesEvent properties = StandIn.Published<ServerPropertiesEvent>(() => connected = Manager.Check_network_connection()).Last();
             Assert.True(connected, properties?.Message);
             Assert.Contains(Manager.Test_list, t => t.Test_id == 100 && t.Bits.Select(b => b.Bit_id).SequenceEqual(new[] { 1, 2 }));
             Assert.Contains(Manager.BIT_table, b => b.Bit_id == 3 && b.Robot_type == GlobalVariables.RobotType.RX_robot && b.Test_type == 2);
@@ -39,12 +36,8 @@ namespace Server.Tests
                 Assert.Equal(http[0].Dns_path, Manager.Http_server_folder_path);
                 Assert.Equal(ftp[0].Dns_path, Manager.Ftp_server_folder_path);
 
-                ServerPropertiesEvent properties = null;
-                System.Action<object> listener = e => { if (e is ServerPropertiesEvent p) properties = p; };
-                Manager.Server_event += listener;
                 Manager.Sql_server_dns_list = new List<GlobalVariables.SqlParamType>() { new GlobalVariables.SqlParamType() { Dns_path = "127.0.0.1", Port = ",1" } };
-                Assert.False(Manager.Check_network_connection());
-                Manager.Server_event -= listener;
+                ServerPropertiesEvent properties = StandIn.Published<ServerPropertiesEvent>(() => Assert.False(Manager.Check_network_connection())).Last();
                 Assert.Contains("SQL server connection test fail.", properties.Message);
                 Assert.Contains("Local SQL connection test fail.", properties.Message);
                 Assert.False(Manager.Work_offline);

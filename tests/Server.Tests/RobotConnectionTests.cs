@@ -17,30 +17,11 @@ namespace Server.Tests
             Manager.Release_device(DeviceType.Robot, ConnectionType.Serial_port);
             Manager.Add_new_device(DeviceType.Robot, ConnectionType.Serial_port, family);
             Manager.Client_up(ClientType.Production, "tests", "1.2.3", 7);
-            Connection_events(() =>
+            StandIn.Published<ConnectedRobotChangeEvent>(() =>
             {
                 Manager.Find_robot(true, port);
                 Assert.True(StandIn.Wait_until(() => Manager.Robot_info.Robot_type == family && Manager.Robot_info.Is_connected, 15000));
-            }, family);
-        }
-
-        /// <summary> The connection events published while the action runs and until one for the awaited type arrives </summary>
-        static List<ConnectedRobotChangeEvent> Connection_events(Action action, RobotType? awaited = null)
-        {
-            List<ConnectedRobotChangeEvent> events = new List<ConnectedRobotChangeEvent>();
-            Action<object> listener = e => { if (e is ConnectedRobotChangeEvent c) lock (events) events.Add(c); };
-            Manager.Server_event += listener;
-            try
-            {
-                action();
-                if (awaited != null)
-                    Assert.True(StandIn.Wait_until(() => { lock (events) return events.Any(e => e.Robot_type == awaited); }, 15000));
-            }
-            finally
-            {
-                Manager.Server_event -= listener;
-            }
-            return events;
+            }, e => e.Robot_type == family);
         }
 
         [Fact]
@@ -48,17 +29,17 @@ namespace Server.Tests
         {
             using (StandIn robot = new StandIn("robot --family RX_robot --serial MB-RX-1 --link /dev/ttyUSB3"))
             {
-                List<ConnectedRobotChangeEvent> events = Connection_events(() => Connect(robot, RobotType.RX_robot), RobotType.RX_robot);
+                List<ConnectedRobotChangeEvent> events = StandIn.Published<ConnectedRobotChangeEvent>(() => Connect(robot, RobotType.RX_robot), e => e.Robot_type == RobotType.RX_robot);
                 Assert.Contains(events, e => e.Robot_type == RobotType.RX_robot);
                 Assert.IsType<RxAPI>(Manager.Robot_api);
                 Assert.Equal("/dev/ttyUSB3", Manager.Get_com_setting());
                 Assert.Equal("MB-RX-1", Manager.Robot_info.Mainboard_serial_number);
 
-                events = Connection_events(() => Connect(robot, RobotType.RX_robot, "/dev/ttyUSB3"), RobotType.RX_robot);
+                events = StandIn.Published<ConnectedRobotChangeEvent>(() => Connect(robot, RobotType.RX_robot, "/dev/ttyUSB3"), e => e.Robot_type == RobotType.RX_robot);
                 Assert.Equal(new List<string>() { "/dev/ttyUSB3" }, Manager.Search_robot_com_ports);
                 Assert.Contains(events, e => e.Robot_type == RobotType.RX_robot);
 
-                events = Connection_events(() => Manager.Find_robot(false));
+                events = StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(false));
                 Assert.Equal(RobotType.None, events.Single().Robot_type);
                 Assert.False(Manager.Search_robot_enable);
             }
@@ -138,7 +119,7 @@ namespace Server.Tests
                 Assert.Equal(new[] { "/dev/ttyUSB7", "/dev/ttyUSB6" }, last_ports.Cast<string>().Take(2));
                 Assert.Equal(last_ports.Count, last_ports.Cast<string>().Distinct().Count());
 
-                Connection_events(() => Manager.Find_robot(true, "Auto"), RobotType.RX_robot);
+                StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(true, "Auto"), e => e.Robot_type == RobotType.RX_robot);
                 Assert.Equal(new[] { "/dev/ttyUSB7", "/dev/ttyUSB6" }, Manager.Search_robot_com_ports.Take(2));
 
                 Manager.Close_com_port(true);

@@ -56,6 +56,25 @@ namespace Server.Tests
             lock (lines) return lines.Where(l => l.StartsWith("RX " + message_id + " ")).ToList();
         }
 
+        /// <summary> The events of type T published while the action runs and, with awaited, until one of them fits it </summary>
+        public static List<T> Published<T>(Action action, Func<T, bool> awaited = null)
+        {
+            List<T> events = new List<T>();
+            Action<object> listener = e => { if (e is T published) lock (events) events.Add(published); };
+            Manager.Server_event += listener;
+            try
+            {
+                action();
+                if (awaited != null)
+                    Assert.True(Wait_until(() => { lock (events) return events.Any(awaited); }, 15000));
+            }
+            finally
+            {
+                Manager.Server_event -= listener;
+            }
+            return events;
+        }
+
         public static bool Wait_until(Func<bool> condition, int milliseconds = 5000)
         {
             Stopwatch stopwatch = Stopwatch.StartNew();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Server.Events;
@@ -111,13 +112,8 @@ namespace Server.Tests
                 Assert.Equal(2, Manager.Get_bit(2)[0].Bit_id);
                 Assert.Single(Manager.Get_bit(1, RobotType.RS_robot));
 
-                ProductionProcedureTestEvent procedure = null;
-                System.Action<object> listener = e => { if (e is ProductionProcedureTestEvent p) procedure = p; };
-                Manager.Server_event += listener;
                 Manager.Wait_for_production_procedure_result = true;
-                robot.Send("procedure 4 1 10 20");
-                Assert.True(StandIn.Wait_until(() => procedure != null));
-                Manager.Server_event -= listener;
+                ProductionProcedureTestEvent procedure = StandIn.Published<ProductionProcedureTestEvent>(() => robot.Send("procedure 4 1 10 20"), p => true).Single();
                 Assert.False(Manager.Wait_for_production_procedure_result);
                 Assert.Equal(4, procedure.Procedure_id);
                 Assert.True(procedure.Passed);
