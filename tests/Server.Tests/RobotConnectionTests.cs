@@ -78,7 +78,10 @@ namespace Server.Tests
                 Manager.Search_robot_enable = true;
                 Manager.Start_robot_communication();
                 Assert.False(Manager.Search_robot_enable);
-                Assert.True(StandIn.Wait_until(() => robot.Received((int)RobotAPI.ApiMessageId.Telemetry).Count == 1));
+                // the user messages request is the last one sent
+                Assert.True(StandIn.Wait_until(() => robot.Received((int)RobotAPI.ApiMessageId.Miscellaneous)
+                    .Exists(line => line.StartsWith("RX 22 " + (int)RobotAPI.MiscellaneousType.get_user_messages_enable + " "))));
+                Assert.Single(robot.Received((int)RobotAPI.ApiMessageId.Telemetry));
                 Assert.Contains("RX 2 40 2 ", robot.Received((int)RobotAPI.ApiMessageId.Eeprom_param_get));
                 List<string> miscellaneous = robot.Received((int)RobotAPI.ApiMessageId.Miscellaneous);
                 foreach (RobotAPI.MiscellaneousType request in new[] { RobotAPI.MiscellaneousType.check_calibration_state, RobotAPI.MiscellaneousType.enable_keep_alive,
@@ -96,8 +99,7 @@ namespace Server.Tests
             {
                 Manager.Client_up(ClientType.Production, "tests", "1.2.3", 7);
                 Manager.Add_new_device(DeviceType.Robot, ConnectionType.Ble, RobotType.RX_robot);
-                Manager.Find_robot(true, "mower-7", ConnectionType.Ble);
-                Assert.True(StandIn.Wait_until(() => Manager.Robot_info.Is_connected && Manager.Robot_info.Robot_type == RobotType.RX_robot, 15000));
+                StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(true, "mower-7", ConnectionType.Ble), e => e.Robot_type == RobotType.RX_robot);
                 Assert.Equal("MB-BLE-1", Manager.Robot_info.Mainboard_serial_number);
                 Assert.True(Manager.Robot_check_connection(true));
                 Manager.Find_robot(false);
