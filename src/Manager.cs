@@ -736,11 +736,11 @@ namespace Server
 
         public static bool Eeprom_param_get(TestDeviceType device, int param_index, bool wait_for_ack = false, int max_waiting_time = 500)
         {
-            (Devices[(int)device.Device_type] as RobotAPI).Robot_get_eeprom_param(param_index);
-            // The requested index is set, and the event reset, after the request is sent, so a
-            // very fast reply can arrive before the reset and the wait then times out.
+            // The requested index is set, and the event reset, before the request is sent, so a
+            // fast reply is not lost.
             RobotAPI.Requested_eeprom_param_index = param_index;
             (Devices[(int)device.Device_type] as RobotAPI).Eeprom_params_received.Reset();
+            (Devices[(int)device.Device_type] as RobotAPI).Robot_get_eeprom_param(param_index);
             return (Devices[(int)device.Device_type] as RobotAPI).Eeprom_params_received.WaitOne(max_waiting_time);
         }
 
