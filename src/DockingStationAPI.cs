@@ -200,10 +200,6 @@ namespace Server
         public override bool Wait_for_acknowledge(int max_waiting_time = 500)
         {
             Acknowledge_recived = false;
-            // Clears any earlier signal (the event starts set) so only a reply after this call
-            // counts. Because the reset follows the send, a reply arriving before it is lost and
-            // the wait times out.
-            Acknowledge_recived_auto_reset_event.Reset();
             if (!Acknowledge_recived_auto_reset_event.WaitOne(max_waiting_time))
                 return false;
             Acknowledge_recived = true;
@@ -217,6 +213,9 @@ namespace Server
         /// 
         public override bool Robot_send_miscellaneous(Int32 parameter_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = 500)
         {
+            // Clears any earlier signal (the event starts set) before the request is sent, so
+            // only a reply to this request counts and a fast reply is not lost.
+            Acknowledge_recived_auto_reset_event.Reset();
             // The message id is looked up under DeviceType.Robot, not the docking station type.
             Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Miscellaneous", DeviceType.Robot), 0,0, parameters, parameter_id, 0, 30));
 
