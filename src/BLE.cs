@@ -8,7 +8,7 @@ namespace Server
     /// <summary>
     /// The robot's Bluetooth LE link. The Bluetooth adapter is reached at Manager.Ble_adapter
     /// (host:port): the device name is sent as "CONNECT name", an "OK" line answers, and then
-    /// the bytes go both ways.
+    /// the bytes go both ways. "LIST" is answered with a line of the device names it serves.
     /// </summary>
     public class BLE : CommunicationType
     {
@@ -26,15 +26,10 @@ namespace Server
             this.device_name = device_name;
             try
             {
-                string[] address = Manager.Ble_adapter.Split(':');
-                adapter = new TcpClient(address[0], int.Parse(address[1]));
+                adapter = Open_adapter();
                 stream = adapter.GetStream();
-                StreamWriter writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
-                writer.WriteLine("CONNECT " + device_name);
-                string reply = string.Empty;
-                for (int b = stream.ReadByte(); b >= 0 && b != '\n'; b = stream.ReadByte())
-                    reply += (char)b;
-                if (reply.Trim() != "OK")
+                string reply = Adapter_request(stream, "CONNECT " + device_name);
+                if (reply != "OK")
                     throw new IOException("BLE device " + device_name + ": " + reply);
                 NetworkStream connected_stream = stream;
                 new Thread(() => Read_link(connected_stream)) { IsBackground = true, Name = "BLE reader" }.Start();
@@ -46,6 +41,23 @@ namespace Server
                 Disconnect();
                 return false;
             }
+        }
+
+        static TcpClient Open_adapter()
+        {
+            string[] address = Manager.Ble_adapter.Split(':');
+            return new TcpClient(address[0], int.Parse(address[1]));
+        }
+
+        /// <summary> Sends one request line to the adapter and returns its reply line </summary>
+        static string Adapter_request(NetworkStream adapter_stream, string request)
+        {
+            StreamWriter writer = new StreamWriter(adapter_stream) { AutoFlush = true, NewLine = "\n" };
+            writer.WriteLine(request);
+            string reply = string.Empty;
+            for (int b = adapter_stream.ReadByte(); b >= 0 && b != '\n'; b = adapter_stream.ReadByte())
+                reply += (char)b;
+            return reply.Trim();
         }
 
         void Read_link(NetworkStream connected_stream)
@@ -110,9 +122,27 @@ namespace Server
             return device_name;
         }
 
+        /// <summary> Another device name drops the link, so Try_open reaches the new device </summary>
         public override void Update_port_name(string port_name)
         {
+            if (device_name != port_name)
+                Disconnect();
             device_name = port_name;
+        }
+
+        /// <summary> The device names the adapter reports </summary>
+        public override string[] Get_ports_name()
+        {
+            try
+            {
+                using (TcpClient list_adapter = Open_adapter())
+                    return Adapter_request(list_adapter.GetStream(), "LIST").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+            catch (Exception e)
+            {
+                Manager.Catch_exception(e, "BLE.Get_ports_name");
+                return new string[0];
+            }
         }
     }
 }

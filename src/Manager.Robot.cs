@@ -201,6 +201,7 @@ namespace Server
 
         public static bool Get_robot_eeprom_parameter_by_index(short param_index, int count)
         {
+            RobotAPI.Requested_eeprom_param_index = param_index;
             Robot_api.Eeprom_params_received.Reset();
             Robot_api.Robot_get_eeprom_param(param_index, count);
             return Robot_api.Eeprom_params_received.WaitOne(LONG_TIME_FOR_ROBOT_RESPONSE);

@@ -75,6 +75,8 @@ namespace Server
 
         public void Set_Connection_Type(GlobalVariables.ConnectionType connection_type, string com_port = null)
         {
+            // The meter's rate stays on its port however the port is chosen later
+            this.Communication_device.Update_port_parameters(com_port ?? this.Communication_device.Get_port_name(), this.Device_type, this.Robot_type);
         }
 
         public override void Incoming_communication_handler()

@@ -240,7 +240,9 @@ namespace Server
             List<long> values = Get_int32_values(incoming_packet, 6, indication_byte_1);
             for (int i = 0; i < values.Count; i++)
                 Response_info[message_id].api_parameters[indication_byte_2 + i] = new APIParametersType() { parameter = values[i] };
-            if (message_id == (int)ApiMessageId.Eeprom_param_get)
+            // Only the reply that holds the requested index ends the wait for it
+            if (message_id == (int)ApiMessageId.Eeprom_param_get
+                && Requested_eeprom_param_index >= indication_byte_2 && Requested_eeprom_param_index < indication_byte_2 + values.Count)
                 Eeprom_params_received.Set();
             Api_params_returned.Set();
         }

@@ -10,7 +10,7 @@ adapter (a TCP port that links a device name to the robot stand-in).
 Each prints "READY <pty>" once it serves, then "RX ..." for every frame it receives. Lines on
 standard input change its state (see the handlers below); "quit" ends it.
 """
-import argparse, os, select, socket, struct, sys, threading, time, tty
+import argparse, os, select, socket, struct, sys, termios, threading, time, tty
 
 START, DEVICE_TYPE = 170, 40
 ACK, MISC = 0x04, 0x16
@@ -102,7 +102,7 @@ class Robot(Device):
         self.eeprom, self.strings = dict(self.default_eeprom), dict(self.default_strings)
         self.telemetry, self.configuration, self.a2d = [120, 3300, 25, 0], [self.family, 2, 1], [512, 1023, 0]
         self.notifications, self.failing_bits, self.silent_bits, self.asking_bits = [], {}, set(), {}
-        self.periodic, self.user_response = True, None
+        self.periodic, self.user_response, self.answer_index = True, None, None
         self.user_answered = threading.Event()
         if args.ble_name:
             threading.Thread(target=self.serve_ble, args=(args.ble_name, args.ble_port), daemon=True).start()
@@ -115,11 +115,15 @@ class Robot(Device):
             time.sleep(0.2)
 
     def serve_ble(self, name, port):
-        """The Bluetooth adapter: "CONNECT <name>" links a client to this robot."""
+        """The Bluetooth adapter: "CONNECT <name>" links a client to this robot, "LIST" names it."""
         server = socket.create_server(("127.0.0.1", port))
         while True:
             client, _ = server.accept()
             request = client.makefile("rb").readline().decode().split()
+            if request == ["LIST"]:
+                client.sendall(name.encode() + b"\n")
+                client.close()
+                continue
             if request[:1] != ["CONNECT"] or request[1:] != [name]:
                 client.sendall(b"NO DEVICE\n")
                 client.close()
@@ -141,6 +145,7 @@ class Robot(Device):
         ack = frame(ACK, message_id)
         if message_id == 0x02:      # eeprom get: the defaults, then the values
             count = max(value, 1)
+            parameter_id = parameter_id if self.answer_index is None else self.answer_index
             ids = range(parameter_id, parameter_id + count)
             self.values(0x05, parameter_id, [self.default_eeprom.get(i, 0) for i in ids])
             self.values(0x02, parameter_id, [self.eeprom.get(i, 0) for i in ids])
@@ -202,6 +207,8 @@ class Robot(Device):
             self.asking_bits[int(rest[0])] = " ".join(rest[1:])
         elif name == "notify":      # notify <notification>
             self.notifications.append(int(rest[0]))
+        elif name == "answer":      # answer <index>: eeprom gets are answered for that index
+            self.answer_index = int(rest[0])
         elif name == "telemetry":   # telemetry <value>...
             self.telemetry = [int(v) for v in rest]
         elif name == "procedure":   # procedure <id> <passed 0/1> <result>...
@@ -263,7 +270,8 @@ PREFIXES = {"": 0, "M": 0x02, "m": 0x08, "k": 0x20, "n": 0x40, "u": 0x80}
 
 
 class Multimeter(Device):
-    """Streams the display: a 0xE0 start byte, then 14 bytes, byte i holding i in its high nibble."""
+    """Streams the display: a 0xE0 start byte, then 14 bytes, byte i holding i in its high nibble.
+    As a real meter is unreadable at another rate, it streams only while its line is at 2400 baud."""
 
     def __init__(self, args):
         super().__init__(args.link)
@@ -295,7 +303,7 @@ class Multimeter(Device):
 
     def stream(self):
         while True:
-            if self.display:
+            if self.display and termios.tcgetattr(self.slave)[5] == termios.B2400:
                 self.send(self.display)
             time.sleep(0.1)
 

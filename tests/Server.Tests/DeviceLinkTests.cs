@@ -42,9 +42,11 @@ namespace Server.Tests
             using (StandIn meter = new StandIn("multimeter --show \"1.234 A\""))
             using (StandIn other_meter = new StandIn("multimeter --show \"-12.34 V\""))
             {
-                Manager.Add_new_device(DeviceType.Mulitimeter, ConnectionType.Serial_port, RobotType.None, meter.Port);
+                // the port chosen later, as from the UI's drop-down, runs at the meter's rate too
+                Manager.Add_new_device(DeviceType.Mulitimeter, ConnectionType.Serial_port, RobotType.None);
                 MultimeterAPI multimeter = Manager.Multimeter_api;
                 multimeter.Measurement_clear();
+                Manager.Change_com_port(DeviceType.Mulitimeter, meter.Port);
                 Assert.True(StandIn.Wait_until(() => multimeter.Measurement_valid_ampere()));
                 Assert.Equal(1.234, multimeter.Measurement_get_ampere(), 3);
                 Assert.False(multimeter.Measurement_invalid_setup_ampere());

@@ -37,6 +37,10 @@ namespace Server.Tests
                 Assert.True(Manager.Eeprom_param_get(robot, 41, false, 1000));
                 Assert.Equal(0x0F, Manager.Get_eeprom_param_result(robot, 41));
                 Assert.Equal("1.0.0", Manager.Eeprom_string_get(robot, 2));
+
+                // a reply for another index does not end the wait
+                stand_in.Send("answer 40");
+                Assert.False(Manager.Eeprom_param_get(robot, 41, false, 500));
             }
         }
 

@@ -102,6 +102,12 @@ namespace Server.Tests
                 StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(true, "mower-7", ConnectionType.Ble), e => e.Robot_type == RobotType.RX_robot);
                 Assert.Equal("MB-BLE-1", Manager.Robot_info.Mainboard_serial_number);
                 Assert.True(Manager.Robot_check_connection(true));
+
+                Manager.Change_com_port(DeviceType.Robot, "mower-8");
+                Assert.False(Manager.Robot_check_connection(true));
+                Manager.Change_com_port(DeviceType.Robot, "mower-7");
+                Assert.True(Manager.Robot_check_connection(true));
+                Assert.Equal(new List<string>() { "mower-7" }, StandIn.Published<PortNamesEvent>(() => Manager.Get_all_ports()).Single().Port_names);
                 Manager.Find_robot(false);
                 Manager.Close_com_port(true);
             }
