@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
+using System.Linq;
 
 namespace Server
 {
@@ -14,6 +18,17 @@ namespace Server
             if (!string.IsNullOrEmpty(Database_password))
                 builder["Jet OLEDB:Database Password"] = Database_password;
             return new OleDbConnection(builder.ConnectionString);
+        }
+
+        /// <summary> One column of a schema table of the database, e.g. the names of its tables </summary>
+        public List<string> Get_schema_names(Guid schema, string column_name, params object[] restrictions)
+        {
+            using (OleDbConnection connection = (OleDbConnection)Create_connection())
+            {
+                connection.Open();
+                return connection.GetOleDbSchemaTable(schema, restrictions.Length > 0 ? restrictions : null).Rows.Cast<DataRow>()
+                    .Select(row => row[column_name].ToString()).ToList();
+            }
         }
     }
 }

@@ -81,16 +81,12 @@ namespace Server
         {
             public enum ParameterType
             {
-                Byte,
-                Ushort,
-                Uint,
-                String
+                Byte
             }
 
             public enum ParameterOptions
             {
-                List,
-                Value
+                List
             }
 
             public string Parameter;

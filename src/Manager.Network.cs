@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.OleDb;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -164,16 +165,23 @@ namespace Server
             Software_version_table = database_api.Get_table("Software_versions");
         }
 
+        /// <summary> An Access database has no INFORMATION_SCHEMA: it gives the names from its own schema </summary>
         static void Sql_server_get_user_defined_tables(DatabaseAPI database_api)
         {
-            User_defined_tables = Get_column(database_api.Run_query("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = @table_type",
-                new Dictionary<string, object>() { { "table_type", "BASE TABLE" } }), "TABLE_NAME");
+            if (database_api is AccessOleDbAPI access_database_api)
+                User_defined_tables = access_database_api.Get_schema_names(OleDbSchemaGuid.Tables, "TABLE_NAME", null, null, null, "TABLE");
+            else
+                User_defined_tables = Get_column(database_api.Run_query("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = @table_type",
+                    new Dictionary<string, object>() { { "table_type", "BASE TABLE" } }), "TABLE_NAME");
         }
 
         static void Sql_server_get_stored_procedures(DatabaseAPI database_api)
         {
-            Stored_procedures = Get_column(database_api.Run_query("SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_TYPE = @routine_type",
-                new Dictionary<string, object>() { { "routine_type", "PROCEDURE" } }), "ROUTINE_NAME");
+            if (database_api is AccessOleDbAPI access_database_api)
+                Stored_procedures = access_database_api.Get_schema_names(OleDbSchemaGuid.Procedures, "PROCEDURE_NAME");
+            else
+                Stored_procedures = Get_column(database_api.Run_query("SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_TYPE = @routine_type",
+                    new Dictionary<string, object>() { { "routine_type", "PROCEDURE" } }), "ROUTINE_NAME");
         }
 
         /// <summary> Forgets the local tables gathered for upload </summary>

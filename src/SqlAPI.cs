@@ -5,7 +5,7 @@ namespace Server
 {
     /// <summary>
     /// SQL Server through System.Data.SqlClient. Local: the LocalDB instance named by
-    /// Database_initial_catalog, with the .mdf file in Database_path.
+    /// Database_initial_catalog alone.
     /// </summary>
     public class SqlAPI : DatabaseAPI
     {
@@ -24,8 +24,6 @@ namespace Server
             {
                 builder.DataSource = Database_initial_catalog;
                 builder.IntegratedSecurity = true;
-                if (!string.IsNullOrEmpty(Database_path))
-                    builder.AttachDBFilename = Database_path;
             }
             else
             {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Server.Events;
@@ -11,8 +10,6 @@ namespace Server
     /// <summary> Runs the BITs of a test on the robot and hands their results on </summary>
     public static class Testing
     {
-        public static int Bit_result_timeout = 10000;
-
         public static bool Bit_test_pass = false;
         public static bool Test_canceled = false;
 
@@ -26,19 +23,12 @@ namespace Server
             {
                 Manager.Wait_for_bit_result = true;
                 Manager.Bit_send(robot, bit.Test_type, bit.Bit_id);
-                Stopwatch waiting_time = Stopwatch.StartNew();
-                while (Manager.Wait_for_bit_result && !Test_canceled && !cancellation_token.IsCancellationRequested
-                    && waiting_time.ElapsedMilliseconds < Bit_result_timeout)
+                while (Manager.Wait_for_bit_result && !Test_canceled && !cancellation_token.IsCancellationRequested)
                     await Task.Delay(20);
                 if (Test_canceled || cancellation_token.IsCancellationRequested)
                 {
                     Test_canceled = true;
                     break;
-                }
-                if (Manager.Wait_for_bit_result)
-                {
-                    Manager.Wait_for_bit_result = false;
-                    Manager.Bit_errors_messages.Add("BIT " + bit.Bit_id + " sent no result");
                 }
                 if (!Bit_test_pass)
                 {

@@ -78,7 +78,7 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void A_test_ends_on_system_failure_cancel_and_silence()
+        public void A_test_ends_on_system_failure_and_on_cancel()
         {
             using (StandIn robot = RobotCommandTests.Start_robot("RX_robot", "/dev/ttyUSB9"))
             {
@@ -94,11 +94,6 @@ namespace Server.Tests
 
                 CancellationTokenSource cancel = new CancellationTokenSource(300);
                 Assert.True(Run(Test_of(103, 1), null, cancel.Token).Canceled);
-
-                Testing.Bit_result_timeout = 500;
-                result = Run(Test_of(103, 1));
-                Testing.Bit_result_timeout = 10000;
-                Assert.Equal(new[] { "BIT 1 sent no result" }, result.Errors);
             }
         }
 
