@@ -10,7 +10,7 @@ adapter (a TCP port that links a device name to the robot stand-in).
 Each prints "READY <pty>" once it serves, then "RX ..." for every frame it receives. Lines on
 standard input change its state (see the handlers below); "quit" ends it.
 """
-import argparse, os, select, socket, struct, sys, termios, threading, time, tty
+import argparse, os, select, signal, socket, struct, sys, termios, threading, time, tty
 
 START, DEVICE_TYPE = 170, 40
 ACK, MISC = 0x04, 0x16
@@ -34,6 +34,8 @@ class Device:
     """A pty (and any other links); frames cut from what arrives go to handle()."""
 
     def __init__(self, link):
+        if link and os.path.lexists(link) and not os.path.islink(link):
+            sys.exit("devices.py: %s is there and is not a link; it is left as it is" % link)
         self.master, self.slave = os.openpty()
         tty.setraw(self.slave)
         os.set_blocking(self.master, False)
@@ -143,12 +145,11 @@ class Robot(Device):
 
     def handle(self, message_id, parameter_id, value, parameters):
         ack = frame(ACK, message_id)
-        if message_id == 0x02:      # eeprom get: the defaults, then the values
+        if message_id in (0x02, 0x05):  # eeprom get: the values, or the default values
             count = max(value, 1)
             parameter_id = parameter_id if self.answer_index is None else self.answer_index
-            ids = range(parameter_id, parameter_id + count)
-            self.values(0x05, parameter_id, [self.default_eeprom.get(i, 0) for i in ids])
-            self.values(0x02, parameter_id, [self.eeprom.get(i, 0) for i in ids])
+            eeprom = self.eeprom if message_id == 0x02 else self.default_eeprom
+            self.values(message_id, parameter_id, [eeprom.get(i, 0) for i in range(parameter_id, parameter_id + count)])
         elif message_id == 0x03:    # eeprom set
             self.eeprom[parameter_id] = struct.unpack("<i", struct.pack("<I", value))[0]
             self.send(ack)
@@ -290,6 +291,8 @@ class Multimeter(Device):
         sign, text = text.startswith("-"), text.lstrip("-")
         digits = text.replace(".", "").rjust(4, "0")
         point = text.find(".")
+        if point >= 0:      # the point's place among the padded digits
+            point += len(digits) - len(text) + 1
         prefix = unit[:-len([u for u in UNITS if unit.endswith(u)][-1])]
         units, resolution = UNITS[unit[len(prefix):]], PREFIXES[prefix]
         nibbles = [0] * 14
@@ -321,6 +324,7 @@ def main():
     parser.add_argument("--show")
     args = parser.parse_args()
     device = {"robot": Robot, "station": Station, "ate": Ate, "multimeter": Multimeter}[args.device](args)
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))     # ends through the finally below, which removes the link
     out("READY", args.link or os.ttyname(device.slave))
     try:
         for line in sys.stdin:

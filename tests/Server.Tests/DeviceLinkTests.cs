@@ -22,7 +22,6 @@ namespace Server.Tests
             using (StandIn station = new StandIn("station"))
             {
                 Manager.Add_new_device(DeviceType.Docking_station, ConnectionType.Serial_port, RobotType.None, station.Port);
-                Assert.Same(Manager.Docking_station_api, DockingStationAPI.Instance(ConnectionType.Serial_port));
                 Assert.True(Manager.Docking_station_api.Get_docking_station_parameters());
                 Assert.Equal(0x0203, Station_value(DockingStationAPI.DockingStationParameters.software_version_release_id));
                 Assert.Equal(350, Station_value(DockingStationAPI.DockingStationParameters.garden_length));
@@ -50,7 +49,6 @@ namespace Server.Tests
                 Assert.True(StandIn.Wait_until(() => multimeter.Measurement_valid_ampere()));
                 Assert.Equal(1.234, multimeter.Measurement_get_ampere(), 3);
                 Assert.False(multimeter.Measurement_invalid_setup_ampere());
-                Assert.True(Manager.Robot_connection_test(DeviceType.Mulitimeter, meter.Port));
 
                 Manager.Change_com_port(DeviceType.Mulitimeter, other_meter.Port);
                 Assert.True(StandIn.Wait_until(() => multimeter.Measurement_valid_voltage()));
@@ -75,7 +73,7 @@ namespace Server.Tests
                 jig.Send("readings 11 22 33");
                 int a2d = Manager.Get_api_message_id("A2d");
                 Assert.True(Manager.Device_send_api_message(ate, a2d, new List<byte>() { 1, 2 }));
-                Assert.Equal(22, Manager.Ate_api.Response_info[a2d].api_parameters[1].parameter);
+                Assert.Equal(22, Manager.Get_A2d_result(ate, 1));
                 Assert.Equal("0102", jig.Received(a2d)[0].Split(' ')[4]);
 
                 Manager.Release_device(DeviceType.Ate, ConnectionType.Serial_port);

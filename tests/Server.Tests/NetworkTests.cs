@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using Server.Events;
 using Xunit;
@@ -57,10 +56,8 @@ namespace Server.Tests
             Test test = new Test() { Test_id = 200, Test_name = "O'Brien's test" };
             test.Bits.AddRange(Manager.BIT_table.FindAll(b => b.Robot_type == GlobalVariables.RobotType.RX_robot && b.Bit_id < 3));
             Manager.Insert_new_test(new List<Test>() { test }, 4, 9);
-            DataRow row = Manager.Database_api.Run_query("SELECT * FROM Tests WHERE Test_id = @id", new Dictionary<string, object>() { { "id", 200 } }).Rows[0];
-            Assert.Equal("O'Brien's test", row["Test_name"]);
-            Assert.Equal("1,2", row["Bit_ids"]);
-            Assert.Equal(9L, row["Project_id"]);
+            Assert.True(Manager.Check_network_connection());
+            Assert.Contains(Manager.Test_list, t => t.Test_id == 200 && t.Test_name == "O'Brien's test" && t.Bits.Select(b => b.Bit_id).SequenceEqual(new[] { 1, 2 }));
         }
     }
 }

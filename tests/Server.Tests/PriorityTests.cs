@@ -109,8 +109,17 @@ namespace Server.Tests
         [InlineData("R9999", "error was received")]
         public void Mainboard_replacement_of_a_bad_record_is_refused_without_a_write(string robot, string message)
         {
+            List<string> robot_models = GlobalVariables.Robot_models_table;
             GlobalVariables.Robot_models_table = new List<string>() { "None", "Garden 1", "Garden 2" };
-            string result = PriorityAPI.Update_priority_parameters(robot, 3, 6, "MB-NEW", PriorityAPI.PriorityUpadateParamsProcedure.Mainboard_replacement);
+            string result;
+            try
+            {
+                result = PriorityAPI.Update_priority_parameters(robot, 3, 6, "MB-NEW", PriorityAPI.PriorityUpadateParamsProcedure.Mainboard_replacement);
+            }
+            finally
+            {
+                GlobalVariables.Robot_models_table = robot_models;
+            }
             Assert.StartsWith("Replacement procedure was: Unsuccessful", result);
             Assert.Contains(message, result);
             Assert.NotEqual("MB-NEW", PriorityAPI.Get_robot_info_details(robot).TryGetValue(Info.MainboardSN, out string serial) ? serial : null);

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using Server.Events;
 using Xunit;
 
 using static Server.GlobalVariables;
@@ -26,9 +28,10 @@ namespace Server.Tests
                 Assert.True(Manager.Eeprom_param_set(robot, 41, 0x55, true));
                 Assert.True(Manager.Eeprom_param_get(robot, 41, false, 1000));
                 Assert.Equal(0x55, Manager.Get_eeprom_param_result(robot, 41));
+                // the defaults of parameter 41 on: a ushort parameter id, then a uint count
+                Assert.True(Manager.Device_send_api_message(robot, Manager.Get_api_message_id("Eeprom_param_get_default"), new List<byte>() { 41, 0, 1, 0, 0, 0 }));
                 Assert.Equal(0x0F, Manager.Get_default_eeprom_param_result(robot, 41));
-                Assert.True(Manager.Get_robot_eeprom_parameter_by_index((short)Manager.Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_ENABLE_GSM"), 2));
-                Assert.Equal(0x55, Manager.Get_debug_bitmap());
+                Assert.Equal(0x55, StandIn.Published<EepromParameterResponseEvent>(Manager.Start_robot_communication).Single().Parameter_value);
 
                 Assert.True(Manager.Eeprom_string_set(robot, 2, "2.5.1"));
                 Assert.Equal("2.5.1", Manager.Eeprom_string_get(robot, 2));
@@ -52,8 +55,6 @@ namespace Server.Tests
                 stand_in.Send("telemetry 7 8 9");
                 Assert.True(Manager.Telemetry_send(robot, false, 1000));
                 Assert.Equal(8, Manager.Get_telemetry_result(robot, 1));
-                Assert.True(Manager.Find_robot_configuration());
-                Assert.Equal((long)RobotType.RX_robot, Manager.Get_robot_configuration_result(robot, 0));
                 Assert.True(Manager.Device_send_api_message(robot, Manager.Get_api_message_id("A2d"), new List<byte>()));
                 Assert.Equal(1023, Manager.Get_A2d_result(robot, 1));
 

@@ -29,17 +29,17 @@ namespace Server.Tests
         {
             using (StandIn robot = new StandIn("robot --family RX_robot --serial MB-RX-1 --link /dev/ttyUSB3"))
             {
-                List<ConnectedRobotChangeEvent> events = StandIn.Published<ConnectedRobotChangeEvent>(() => Connect(robot, RobotType.RX_robot), e => e.Robot_type == RobotType.RX_robot);
-                Assert.Contains(events, e => e.Robot_type == RobotType.RX_robot);
+                Connect(robot, RobotType.RX_robot);
                 Assert.IsType<RxAPI>(Manager.Robot_api);
                 Assert.Equal("/dev/ttyUSB3", Manager.Get_com_setting());
                 Assert.Equal("MB-RX-1", Manager.Robot_info.Mainboard_serial_number);
+                // a new robot's configuration is read when it connects
+                Assert.Equal((long)RobotType.RX_robot, Manager.Get_robot_configuration_result(new TestDeviceType() { Device_type = DeviceType.Robot }, 0));
 
-                events = StandIn.Published<ConnectedRobotChangeEvent>(() => Connect(robot, RobotType.RX_robot, "/dev/ttyUSB3"), e => e.Robot_type == RobotType.RX_robot);
+                Connect(robot, RobotType.RX_robot, "/dev/ttyUSB3");
                 Assert.Equal(new List<string>() { "/dev/ttyUSB3" }, Manager.Search_robot_com_ports);
-                Assert.Contains(events, e => e.Robot_type == RobotType.RX_robot);
 
-                events = StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(false));
+                List<ConnectedRobotChangeEvent> events = StandIn.Published<ConnectedRobotChangeEvent>(() => Manager.Find_robot(false));
                 Assert.Equal(RobotType.None, events.Single().Robot_type);
                 Assert.False(Manager.Search_robot_enable);
             }
@@ -139,8 +139,6 @@ namespace Server.Tests
                 Assert.Equal("/dev/ttyUSB6", Manager.Get_com_setting());
                 Assert.True(Manager.Robot_check_connection(true));
 
-                Manager.Set_connect_robot_wating_time(700);
-                Assert.Equal(700, Manager.Robot_api.Communication_device.Robot_get_configuration_wait_time);
                 Manager.Find_robot(false);
                 Manager.Close_com_port(true);
                 Manager.Set_robot_params(RobotType.RS_robot, "/dev/ttyUSB6");

@@ -100,12 +100,20 @@ namespace Server.Tests
         [Fact]
         public void Bits_of_the_robot_and_the_production_procedure_result()
         {
+            List<BIT> bit_table = Manager.BIT_table;
             using (StandIn robot = RobotCommandTests.Start_robot("RX_robot", "/dev/ttyUSB9"))
             {
                 Manager.BIT_table = new List<BIT>(Test_of(0, 1, 2).Bits) { new BIT() { Bit_id = 1, Robot_type = RobotType.RS_robot } };
-                Assert.Equal(2, Manager.Get_bit().Count);
-                Assert.Equal(2, Manager.Get_bit(2)[0].Bit_id);
-                Assert.Single(Manager.Get_bit(1, RobotType.RS_robot));
+                try
+                {
+                    Assert.Equal(2, Manager.Get_bit().Count);
+                    Assert.Equal(2, Manager.Get_bit(2)[0].Bit_id);
+                    Assert.Single(Manager.Get_bit(1, RobotType.RS_robot));
+                }
+                finally
+                {
+                    Manager.BIT_table = bit_table;
+                }
 
                 Manager.Wait_for_production_procedure_result = true;
                 ProductionProcedureTestEvent procedure = StandIn.Published<ProductionProcedureTestEvent>(() => robot.Send("procedure 4 1 10 20"), p => true).Single();
