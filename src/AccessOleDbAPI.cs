@@ -21,12 +21,12 @@ namespace Server
         }
 
         /// <summary> One column of a schema table of the database, e.g. the names of its tables </summary>
-        public List<string> Get_schema_names(Guid schema, string column_name, params object[] restrictions)
+        public List<string> Get_schema_names(Guid schema, string column_name, object[] restrictions = null)
         {
             using (OleDbConnection connection = (OleDbConnection)Create_connection())
             {
                 connection.Open();
-                return connection.GetOleDbSchemaTable(schema, restrictions.Length > 0 ? restrictions : null).Rows.Cast<DataRow>()
+                return connection.GetOleDbSchemaTable(schema, restrictions).Rows.Cast<DataRow>()
                     .Select(row => row[column_name].ToString()).ToList();
             }
         }

@@ -169,7 +169,7 @@ namespace Server
         static void Sql_server_get_user_defined_tables(DatabaseAPI database_api)
         {
             if (database_api is AccessOleDbAPI access_database_api)
-                User_defined_tables = access_database_api.Get_schema_names(OleDbSchemaGuid.Tables, "TABLE_NAME", null, null, null, "TABLE");
+                User_defined_tables = access_database_api.Get_schema_names(OleDbSchemaGuid.Tables, "TABLE_NAME", new object[] { null, null, null, "TABLE" });
             else
                 User_defined_tables = Get_column(database_api.Run_query("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = @table_type",
                     new Dictionary<string, object>() { { "table_type", "BASE TABLE" } }), "TABLE_NAME");
