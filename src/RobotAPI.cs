@@ -240,11 +240,12 @@ namespace Server
             List<long> values = Get_int32_values(incoming_packet, 6, indication_byte_1);
             for (int i = 0; i < values.Count; i++)
                 Response_info[message_id].api_parameters[indication_byte_2 + i] = new APIParametersType() { parameter = values[i] };
+            // Api_params_returned is set first: a caller woken by the eeprom event may reset it for its next request
+            Api_params_returned.Set();
             // Only the reply that holds the requested index ends the wait for it
             if (message_id == (int)ApiMessageId.Eeprom_param_get
                 && Requested_eeprom_param_index >= indication_byte_2 && Requested_eeprom_param_index < indication_byte_2 + values.Count)
                 Eeprom_params_received.Set();
-            Api_params_returned.Set();
         }
 
         /// <summary> The reply's values replace the slot's list, so a value it does not hold reads null </summary>
@@ -261,8 +262,8 @@ namespace Server
         public virtual void Analyze_incoming_string_message(byte[] incoming_packet, int message_size, int packet_type, int message_id, int indication_byte_1, int indication_byte_2)
         {
             Response_info[message_id].api_parameters[indication_byte_1] = new APIParametersType() { parameter_string = Get_text(incoming_packet, 6) };
-            Eeprom_string_received.Set();
             Api_params_returned.Set();
+            Eeprom_string_received.Set();
         }
 
         public virtual void Analyze_incoming_bit_result_message(byte[] incoming_packet, int message_size, int packet_type, int message_id, int indication_byte_1, int indication_byte_2)
