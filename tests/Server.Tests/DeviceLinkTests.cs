@@ -74,6 +74,7 @@ namespace Server.Tests
                 int a2d = Manager.Get_api_message_id("A2d");
                 Assert.True(Manager.Device_send_api_message(ate, a2d, new List<byte>() { 1, 2 }));
                 Assert.Equal(22, Manager.Get_A2d_result(ate, 1));
+                Assert.True(StandIn.Wait_until(() => jig.Received(a2d).Count > 0));
                 Assert.Equal("0102", jig.Received(a2d)[0].Split(' ')[4]);
 
                 Manager.Release_device(DeviceType.Ate, ConnectionType.Serial_port);

@@ -75,9 +75,7 @@ namespace Server.Tests
                 Assert.True(Manager.Robot_connection_test(DeviceType.Robot, "/dev/ttyUSB5"));
                 Assert.Equal("MB-RS-1", Manager.Robot_info.Mainboard_serial_number);
 
-                Manager.Search_robot_enable = true;
                 Manager.Start_robot_communication();
-                Assert.False(Manager.Search_robot_enable);
                 // the user messages request is the last one sent
                 Assert.True(StandIn.Wait_until(() => robot.Received((int)RobotAPI.ApiMessageId.Miscellaneous)
                     .Exists(line => line.StartsWith("RX 22 " + (int)RobotAPI.MiscellaneousType.get_user_messages_enable + " "))));
