@@ -159,6 +159,9 @@ namespace Server
                 Digit_get((byte)third_digit),
                 Digit_get((byte)fourth_digit)
             });
+            // A display that is not a number, such as an overload, gives no reading
+            if (digits.Contains(10))
+                return;
             decimal_points.AddRange(new bool[] {
                 Convert.ToBoolean(first_digit_decimal_point),
                 Convert.ToBoolean(second_digit_decimal_point),
@@ -170,7 +173,7 @@ namespace Server
 
             int current_position = 0;
             // The lookup key is prefix plus unit, e.g. "m" + "A" = "mA". Combinations not listed,
-            // such as "kOhms" or "Hz", go to the None slot.
+            // such as "kOhms" or "H", go to the None slot.
             switch (Measurement_units_resolution + Measurement_units)
             {
                 case "A":
@@ -191,7 +194,7 @@ namespace Server
                 case "V":
                     current_position = (int)Units_Id.Volt;
                     break;
-                case "H":
+                case "Hz":
                     current_position = (int)Units_Id.Hz;
                     break;
                 default:
@@ -218,13 +221,14 @@ namespace Server
             return ((1000 * digits[0] + 100 * digits[1] + 10 * digits[2] + digits[3]) / decimal_1_value / decimal_10_value / decimal_100_value * sign_value);
         }
         /// <summary>
-        /// A segment code not in the table returns 10, which still enters the weighted sum in
-        /// Display_get_number.
+        /// A blank digit reads as 0; a segment code not in the table returns 10, and the display
+        /// then gives no reading.
         /// </summary>
         static byte Digit_get(byte bit_code)
         {
             switch (bit_code)
             {
+                case (0x00):    return 0;
                 case (0x05):    return 1;
                 case (0x5B):    return 2;
                 case (0x1F):    return 3;

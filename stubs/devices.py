@@ -265,7 +265,7 @@ class Ate(Device):
             super().command(words)
 
 
-DIGITS = {"0": 0x7D, "1": 0x05, "2": 0x5B, "3": 0x1F, "4": 0x27, "5": 0x3E, "6": 0x7E, "7": 0x15, "8": 0x7F, "9": 0x3F}
+DIGITS = {" ": 0x00, "L": 0x68, "0": 0x7D, "1": 0x05, "2": 0x5B, "3": 0x1F, "4": 0x27, "5": 0x3E, "6": 0x7E, "7": 0x15, "8": 0x7F, "9": 0x3F}
 UNITS = {"Hz": 0x02, "V": 0x04, "A": 0x08, "H": 0x10, "Ohms": 0x40, "F": 0x80}
 PREFIXES = {"": 0, "M": 0x02, "m": 0x08, "k": 0x20, "n": 0x40, "u": 0x80}
 
@@ -289,7 +289,7 @@ class Multimeter(Device):
             return super().command(words)
         text, unit = words[1], words[2]
         sign, text = text.startswith("-"), text.lstrip("-")
-        digits = text.replace(".", "").rjust(4, "0")
+        digits = text.replace(".", "").rjust(4)    # leading blanks, as the meter shows them
         point = text.find(".")
         if point >= 0:      # the point's place among the padded digits
             point += len(digits) - len(text) + 1

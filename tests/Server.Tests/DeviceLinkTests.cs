@@ -55,6 +55,14 @@ namespace Server.Tests
                 Assert.Equal(-12.34, multimeter.Measurement_get_voltage().Value, 3);
                 Assert.True(multimeter.Measurement_invalid_setup_ampere());
 
+                // a blank leading digit adds nothing, and a display that is no number (an overload) gives no reading
+                meter.Send("show 2.5 A");
+                Manager.Change_com_port(DeviceType.Mulitimeter, meter.Port);
+                Assert.True(StandIn.Wait_until(() => multimeter.Measurement_get_ampere() != 1.234));
+                Assert.Equal(2.5, multimeter.Measurement_get_ampere(), 3);
+                meter.Send("show 0L A");
+                Assert.False(StandIn.Wait_until(() => multimeter.Measurement_get_ampere() != 2.5, 1000));
+
                 multimeter.Communication_device.Close();
                 multimeter.Measurement_clear();
                 Assert.False(multimeter.Measurement_valid_ampere());
