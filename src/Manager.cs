@@ -818,11 +818,11 @@ namespace Server
             // value before the sum is taken.
             packet.Add(GlobalFunctions.Check_sum(packet.ToArray(), packet[1]));
 
-            ((RobotAPI)Robot_api).Api_params_returned.Reset();
+            ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_packet_send(packet.ToArray());
             // Returns true only when parameters come back inside max_waiting_time; wait_for_ack is
             // not consulted here.
-            if (((RobotAPI)Robot_api).Api_params_returned.WaitOne(max_waiting_time))
+            if (((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }
@@ -832,9 +832,9 @@ namespace Server
         #endregion 
         public static bool Telemetry_send(TestDeviceType device, bool wait_for_ack = false, int max_waiting_time = 500)
         {
-            Robot_api.Api_params_returned.Reset();
+            (Devices[(int)device.Device_type] as RobotAPI).Api_params_returned.Reset();
             (Devices[(int)device.Device_type] as RobotAPI).Robot_get_telemetry();
-            if (((RobotAPI)Robot_api).Api_params_returned.WaitOne(max_waiting_time))
+            if ((Devices[(int)device.Device_type] as RobotAPI).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }
