@@ -29,16 +29,16 @@ namespace Server.API
             {
                 if (Priority_robot_params.mainboard_version != robot_mainboard_version)
                 {
-                    Update_priority_parameters(robot_sn, robot_family_id, robot_mainboard_version, mainboard_serial_number, PriorityUpadateParamsProcedure.Update_Software_Version);
+                    string update_result = Update_priority_parameters(robot_sn, robot_family_id, robot_mainboard_version, mainboard_serial_number, PriorityUpadateParamsProcedure.Update_Software_Version);
                     // Re-reads to confirm the write actually changed the stored version.
                     priority_response = Get_robot_parameters_from_priority(robot_sn, robot_family_id);
                     if (Priority_robot_params.mainboard_version != robot_mainboard_version)
                     {
-                        string error = string.Empty;
+                        string error = update_result;
                         try
                         {
-                            // Drops the first 9 characters of the second '&' field. If the reply
-                            // is shorter, error stays empty.
+                            // Drops the first 9 characters of the second '&' field. If that field
+                            // is missing or shorter, error keeps what the write returned.
                             error = priority_response.Split('&')[1].Substring(9);
                         }
                         catch { }
@@ -191,7 +191,8 @@ namespace Server.API
 
         public static List<string> Get_all_robot_data_from_priority(string robot_serial_number, int? timeout = null)
         {
-            return HttpAPI.Get_command_ross(ROSS_URL, "MsgID=GetRobotInfo&Robot=" + robot_serial_number, timeout).Split('&').ToList();
+            // An empty reply gives no fields, so a failed read is reported as a connection error
+            return HttpAPI.Get_command_ross(ROSS_URL, "MsgID=GetRobotInfo&Robot=" + robot_serial_number, timeout).Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
         public static string Send_robot_data_to_priority(string priority_message)
         {
