@@ -786,8 +786,7 @@ namespace Server
         public static bool Factory_defualt(TestDeviceType device, int factory_default, bool wait_for_ack = false, int max_waiting_time = 500)
         {
             RobotAPI.FactoryDefaultType factoryDfaultType = (RobotAPI.FactoryDefaultType)factory_default;
-            // Always uses the current robot, not the one named by the device argument.
-            return Robot_api.Factory_default_performe(factoryDfaultType, wait_for_ack, max_waiting_time);
+            return (Devices[(int)device.Device_type] as RobotAPI).Factory_default_performe(factoryDfaultType, wait_for_ack, max_waiting_time);
         }
 
 

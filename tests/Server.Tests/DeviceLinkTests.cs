@@ -77,6 +77,9 @@ namespace Server.Tests
             {
                 Manager.Add_new_device(DeviceType.Ate, ConnectionType.Serial_port, RobotType.None, jig.Port);
                 Assert.True(Manager.Miscellaneous_send(ate, 7, new List<byte>() { 1 }, true));
+                // the factory default goes to the device named, not to the robot
+                Assert.True(Manager.Factory_defualt(ate, (int)RobotAPI.FactoryDefaultType.Eeprom_parameters));
+                Assert.True(StandIn.Wait_until(() => jig.Received(Manager.Get_api_message_id("Factory_default")).Count == 1));
 
                 jig.Send("readings 11 22 33");
                 int a2d = Manager.Get_api_message_id("A2d");
