@@ -376,8 +376,7 @@ namespace Server
 
         static void Get_Comport_list()
         {
-            var port_list = new List<string>(Robot_api.Communication_device.Get_ports_name()); //Get com_port_list
-            Search_robot_com_ports = port_list.Distinct().ToList<string>(); //remove duplicate ports
+            Search_robot_com_ports = Robot_api.Communication_device.Get_ports_name().Distinct().ToList(); //Get com_port_list, remove duplicate ports
             Search_robot_com_ports.Sort(); //sort the list in alphabetical order
             //bring the last port used by the application to head of search list
             if (Settings.Default.Last_used_com_ports != null)
@@ -389,9 +388,8 @@ namespace Server
                 {
                     if (Search_robot_com_ports.Contains(Settings.Default.Last_used_com_ports[i - 1]))
                     {
-                        string temp = Search_robot_com_ports[Search_robot_com_ports.IndexOf(Settings.Default.Last_used_com_ports[i - 1])];
-                        Search_robot_com_ports.Remove(Search_robot_com_ports[Search_robot_com_ports.IndexOf(Settings.Default.Last_used_com_ports[i - 1])]);
-                        Search_robot_com_ports.Insert(0, temp);
+                        Search_robot_com_ports.Remove(Settings.Default.Last_used_com_ports[i - 1]);
+                        Search_robot_com_ports.Insert(0, Settings.Default.Last_used_com_ports[i - 1]);
                     }
                 }
             }
@@ -551,7 +549,7 @@ namespace Server
                 else if (Devices[(int)device_type] is MultimeterAPI)
                 {
                     success = true;
-                    bool bbb = (Devices[(int)device_type] as MultimeterAPI).Measurement_valid_ampere();
+                    (Devices[(int)device_type] as MultimeterAPI).Measurement_valid_ampere();
                     break;
                 }
             }
@@ -785,8 +783,7 @@ namespace Server
 
         public static bool Factory_defualt(TestDeviceType device, int factory_default, bool wait_for_ack = false, int max_waiting_time = 500)
         {
-            RobotAPI.FactoryDefaultType factoryDfaultType = (RobotAPI.FactoryDefaultType)factory_default;
-            return (Devices[(int)device.Device_type] as RobotAPI).Factory_default_performe(factoryDfaultType, wait_for_ack, max_waiting_time);
+            return (Devices[(int)device.Device_type] as RobotAPI).Factory_default_performe((RobotAPI.FactoryDefaultType)factory_default, wait_for_ack, max_waiting_time);
         }
 
 
