@@ -217,7 +217,7 @@ namespace Server
             // only a reply to this request counts and a fast reply is not lost.
             Acknowledge_recived_auto_reset_event.Reset();
             // The message id is looked up under DeviceType.Robot, not the docking station type.
-            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Miscellaneous", DeviceType.Robot), 0,0, parameters, parameter_id, 0, 30));
+            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Miscellaneous", DeviceType.Robot), 0,0, parameters, parameter_id, 0, PC_MESSAGE_TYPE));
 
             if (wait_for_ack)
                 return Wait_for_acknowledge(max_waiting_time);

@@ -63,7 +63,7 @@ namespace Server
         static void Search_robot()
         {
             List<string> ports;
-            if (Devices[0].Connection_type == ConnectionType.Ble)
+            if (Devices[(int)DeviceType.Robot].Connection_type == ConnectionType.Ble)
                 ports = Ble_selected_device == null ? new List<string>() : new List<string>() { Ble_selected_device };
             else
             {
@@ -75,7 +75,7 @@ namespace Server
             {
                 if (!Search_robot_enable)
                     return;
-                RobotType robot_type = (Devices[0] as RobotAPI).Find_robot(port);
+                RobotType robot_type = (Devices[(int)DeviceType.Robot] as RobotAPI).Find_robot(port);
                 if (robot_type != RobotType.None && Search_robot_enable)
                 {
                     Set_robot_type(robot_type, port);

@@ -39,19 +39,19 @@ namespace Server
             switch (robot_type)
             {
                 case RobotType.RS_robot:
-                    Robot_api = RsAPI.Instance(Devices[0].Connection_type, port_name);
+                    Robot_api = RsAPI.Instance(Devices[(int)DeviceType.Robot].Connection_type, port_name);
                     break;
                 case RobotType.RC_robot:
-                    Robot_api = RcAPI.Instance(Devices[0].Connection_type, port_name);
+                    Robot_api = RcAPI.Instance(Devices[(int)DeviceType.Robot].Connection_type, port_name);
                     break;
                 case RobotType.RX_robot:
-                    Robot_api = RxAPI.Instance(Devices[0].Connection_type, port_name);
+                    Robot_api = RxAPI.Instance(Devices[(int)DeviceType.Robot].Connection_type, port_name);
                     break;
                 case RobotType.RK_robot:
-                    Robot_api = RkAPI.Instance(Devices[0].Connection_type, port_name);
+                    Robot_api = RkAPI.Instance(Devices[(int)DeviceType.Robot].Connection_type, port_name);
                     break;
                 case RobotType.RT_robot:
-                    Robot_api = RtAPI.Instance(Devices[0].Connection_type, port_name);
+                    Robot_api = RtAPI.Instance(Devices[(int)DeviceType.Robot].Connection_type, port_name);
                     break;
                 case RobotType.None:
                     break;
@@ -77,7 +77,7 @@ namespace Server
             else
             {
                 // Slot 0 of Devices always holds the robot; Add_new_device uses the same slot.
-                Devices[0] = Robot_api;
+                Devices[(int)DeviceType.Robot] = Robot_api;
                 Robot_info.Robot_type = robot_type;
 
                 Robot_info.Is_connected = true;
@@ -146,7 +146,7 @@ namespace Server
             // One change event covers both a type change and a new board of the same type.
             if (Robot_type_changed || robot_changed)
             {
-                Publish(new ConnectedRobotChangeEvent(Robot_info.Robot_type, Devices[0].Connection_type));
+                Publish(new ConnectedRobotChangeEvent(Robot_info.Robot_type, Devices[(int)DeviceType.Robot].Connection_type));
             }
 
             Add_line_to_log_file("Set Robot Type", "Robot type - " + Robot_info.Robot_type.ToString() + ", robot connection state changed - " + Robot_type_changed.ToString() + ", robot_change - " + robot_changed.ToString());
@@ -287,7 +287,7 @@ namespace Server
                             Database_api = new SqlAPI(true)
                             {
                                 // for the app connection
-                                Database_initial_catalog = @"(LocalDB)\" + "MTDSQLLocalDB",
+                                Database_initial_catalog = LOCAL_DB_INSTANCE,
                                 // for Upload_and_compare_tables
                                 Database_path = pathToMDf,
 
@@ -332,7 +332,7 @@ namespace Server
                     if (Remote_sql_server_connection && IsWorkingWithSQLExpress)
                     {
                         Remove_SQLExpress_changed_tables();
-                        DatabaseAPI local_database_api = new SqlAPI(true) { Database_initial_catalog = @"(LocalDB)\" + "MTDSQLLocalDB", };
+                        DatabaseAPI local_database_api = new SqlAPI(true) { Database_initial_catalog = LOCAL_DB_INSTANCE, };
                         Get_local_tables_to_upload(local_database_api);
                     }
                 }
@@ -432,20 +432,20 @@ namespace Server
                                 break;
                         }
                     }
-                    Devices[0] = Robot_api;
+                    Devices[(int)DeviceType.Robot] = Robot_api;
                     break;
                 case DeviceType.Docking_station:
                     Docking_station_api = new DockingStationAPI(connection_type, com_port);
                     Docking_station_api.Device_type = deviceType;
-                    Devices[2] = Docking_station_api;
+                    Devices[(int)DeviceType.Docking_station] = Docking_station_api;
                     break;
                 case DeviceType.Ate:
                     Ate_api = new AteAPI(connection_type, com_port);
-                    Devices[1] = Ate_api;
+                    Devices[(int)DeviceType.Ate] = Ate_api;
                     break;
                 case DeviceType.Mulitimeter:
                     Multimeter_api = new MultimeterAPI(connection_type, com_port);
-                    Devices[3] = Multimeter_api;
+                    Devices[(int)DeviceType.Mulitimeter] = Multimeter_api;
                     break;
 
             }
@@ -797,12 +797,12 @@ namespace Server
             List<byte> packet = new List<byte>();
             // Framing: start byte, length placeholder, message type 30, message id, then two zero
             // header bytes before the caller's parameters.
-            packet.Add(170);  // Start char
+            packet.Add(RobotAPI.START_CHAR);  // Start char
             packet.Add(0);  // Length
-            packet.Add(30);  // Message type
+            packet.Add(RobotAPI.PC_MESSAGE_TYPE);  // Message type
             packet.Add((byte)api_message_id);  // Message id
             packet.Add(0);  // Param num
-            packet.Add(0);  // Param ornaita
+            packet.Add(0);  // Param index
             packet.AddRange(parameters);
 
             // Length counts the packet built so far plus the checksum byte still to come, e.g. 6

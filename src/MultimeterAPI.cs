@@ -92,12 +92,11 @@ namespace Server
                 if (Incoming_byte_auto_reset_event != null)
                 {
                     Incoming_byte_auto_reset_event.WaitOne();
-                    // Reads the port's 1024-byte ring buffer until it catches up with the write
-                    // index; the modulo must match the port's buffer size.
+                    // Reads the port's ring buffer until it catches up with the write index.
                     while (Communication_device.Receive_buffer_cyclic_index != cyclic_index)
                     {
                         incomming_byte = this.Communication_device.Incomming_buffer[cyclic_index];
-                        cyclic_index = (cyclic_index + 1) % 1024;
+                        cyclic_index = (cyclic_index + 1) % CommunicationType.INCOMMING_BUFFER_SIZE;
 
                         switch (decoder_state)
                         {
