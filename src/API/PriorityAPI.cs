@@ -71,8 +71,7 @@ namespace Server.API
             // An empty serial returns null without a request.
             if (robot_sn != string.Empty)
             {
-                // int.GetHashCode returns the value itself, so this is the plain decimal id.
-                string full_url = string.Format("robot={0}&robot_family_id={1}", robot_sn, robot_family_id.GetHashCode().ToString());
+                string full_url = string.Format("robot={0}&robot_family_id={1}", robot_sn, robot_family_id);
                 // The length argument is the character count plus one.
                 // "robot=AB1&robot_family_id=3" has 27 characters, giving 28.
                 string sum = GlobalFunctions.Check_sum(Encoding.UTF8.GetBytes(full_url), full_url.Length + 1).ToString();
@@ -87,9 +86,7 @@ namespace Server.API
         {
             if (robot_sn != string.Empty)
             {
-                string full_url = string.Format("{0}", robot_sn);
-                string[] result = HttpAPI.Get_command_ross(ROSS_URL, "msgid=GetIsStolenRobot&robot=" + robot_sn).Split('&');
-                return result;
+                return HttpAPI.Get_command_ross(ROSS_URL, "msgid=GetIsStolenRobot&robot=" + robot_sn).Split('&');
             }
             else
                 return null;
@@ -201,9 +198,7 @@ namespace Server.API
 
         private static string Build_mainboard_replacement_response()
         {
-            string response = string.Empty;
-            response += Priority_result_dictionary[RobotInfoType.Model];
-            return response;
+            return Priority_result_dictionary[RobotInfoType.Model];
         }
 
 
@@ -357,7 +352,7 @@ namespace Server.API
             }
             update_result = "Replacement procedure was: Unsuccessful" + Environment.NewLine +
                 update_result + Environment.NewLine;
-            update_result += "(error = " + state.GetHashCode() + ")";
+            update_result += "(error = " + (int)state + ")";
         }
 
         public enum PriorityUpadateParamsProcedure
